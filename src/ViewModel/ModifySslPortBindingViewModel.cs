@@ -1,0 +1,166 @@
+using System;
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.Diagnostics;
+using ServerConfigurator.Command;
+using System.Security.Cryptography.X509Certificates;
+using System.Windows;
+using System.Windows.Input;
+
+namespace ServerConfigurator.ViewModel
+{
+    public class ModifySslPortBindingViewModel : INotifyPropertyChanged
+    {
+        private readonly int portNumber;
+        private X509Certificate2 selectedCertificate;
+        public ICommand BindCommand { get; set; }
+        public ICommand RemoveCommand { get; set; }
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        public ObservableCollection<X509Certificate2> InstalledCertificates { get; set; }
+
+        public X509Certificate2 SelectedCertificate
+        {
+            get => selectedCertificate;
+            set
+            {
+                selectedCertificate = value; OnPropertyChanged(nameof(SelectedCertificate));
+            }
+        }
+
+        public ModifySslPortBindingViewModel(int portNumber)
+        {
+            this.portNumber = portNumber;
+            BindCommand = new RelayCommand(BindCommandExecute);
+            RemoveCommand = new RelayCommand(RemoveCommandExecute);
+            InstalledCertificates = new ObservableCollection<X509Certificate2>();
+            LoadCertificates();
+        }
+
+        private void RemoveCommandExecute(object obj)
+        {
+            // A selection is required, but the delete targets the ip:port pair, so the selected
+            // thumbprint plays no part in what is removed.
+            if (SelectedCertificate != null && !string.IsNullOrEmpty(SelectedCertificate.Thumbprint))
+            {
+                var process = new Process();
+                var arguments = $"http delete sslcert ipport=0.0.0.0:{portNumber}";
+                process.StartInfo.UseShellExecute = false;
+                process.StartInfo.RedirectStandardOutput = true;
+                process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                process.StartInfo.FileName = "netsh.exe";
+                process.StartInfo.Arguments = arguments;
+                process.Start();
+                // Stdout is read to the end before WaitForExit, so a full redirected pipe cannot
+                // stall netsh while this thread waits.
+                var message = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                // netsh's own output is shown whether the command succeeded or not.
+                MessageBox.Show(message);
+            }
+        }
+
+        private void BindCommandExecute(object obj)
+        {
+            if (SelectedCertificate != null && !string.IsNullOrEmpty(SelectedCertificate.Thumbprint))
+            {
+                var process = new Process();
+                // The doubled braces become literal braces around the appid GUID in the netsh
+                // arguments.
+                var arguments = $"http add sslcert ipport=0.0.0.0:{portNumber} certhash={SelectedCertificate.Thumbprint} appid={{00000000-0000-0000-0000-000000000000}}";
+                process.StartInfo.UseShellExecute = false;
+                process.StartInfo.RedirectStandardOutput = true;
+                process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                process.StartInfo.FileName = "netsh.exe";
+                process.StartInfo.Arguments = arguments;
+                process.Start();
+                var message = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                MessageBox.Show(message);
+            }
+        }
+
+        private void OnPropertyChanged(string propertyName)
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
+
+        private void LoadCertificates()
+        {
+            X509Store store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
+            store.Open(OpenFlags.ReadOnly);
+            var boundedCertificate = GetBindedCertificate();
+            foreach (var certificate in store.Certificates)
+            {
+                // Certificates without a friendly name are skipped because the combo box shows
+                // FriendlyName.
+                if (!string.IsNullOrEmpty(certificate.FriendlyName))
+                {
+                    InstalledCertificates.Add(certificate);
+                    // The bound thumbprint arrives lower-cased, so each candidate is lower-cased
+                    // before comparing.
+                    if (certificate.Thumbprint.ToLower() == boundedCertificate)
+                    {
+                        SelectedCertificate = certificate;
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Reads netsh show output and returns the text after the first colon on the line
+        /// containing "Certificate Hash", trimmed and lower-cased. Example: "Certificate Hash :
+        /// AB12cd" gives "ab12cd". Returns an empty string when there is no binding or no such
+        /// line.
+        /// </summary>
+        private string GetBindedCertificate()
+        {
+            string thumbprint = string.Empty;
+            var process = new Process();
+            var arguments = $"http show sslcert ipport=0.0.0.0:{portNumber}";
+            process.StartInfo.UseShellExecute = false;
+            process.StartInfo.RedirectStandardOutput = true;
+            process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+            process.StartInfo.FileName = "netsh.exe";
+            process.StartInfo.Arguments = arguments;
+            process.Start();
+            var message = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            if (!string.IsNullOrEmpty(message))
+            {
+                string[] messageArray = null;
+                // CRLF output is split on '\n', and the leftover '\r' becomes a space that Trim
+                // later removes. CR-only output is split on '\r'. Output with no line break leaves
+                // messageArray null, so the result is empty.
+                if (message.Contains(Convert.ToString('\n')))
+                {
+                    message = message.Replace('\r', ' ');
+                    messageArray = message.Split('\n');
+                }
+                else if (message.Contains(Convert.ToString('\r')))
+                {
+                    messageArray = message.Split('\r');
+                }
+
+                if (messageArray != null)
+                {
+                    foreach (var str in messageArray)
+                    {
+                        if (str.ToLower().Contains("Certificate Hash".ToLower()))
+                        {
+                            var splitArray = str.Split(':');
+                            if (splitArray.Length > 1)
+                            {
+                                thumbprint = splitArray[1].Trim().ToLower();
+                                break;
+                            }
+                        }
+                    }
+                }
+            }
+
+            return thumbprint;
+        }
+    }
+}
