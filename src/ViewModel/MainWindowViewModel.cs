@@ -473,20 +473,19 @@ namespace ServerConfigurator.ViewModel
         }
 
         /// <summary>
-        /// Reverses GetWebListenerInstanceName. A ws or wss scheme becomes http or https, and the
-        /// handler suffix is removed. Replace acts on every occurrence, not only the prefix. The
-        /// secure flag is only ever set here, never cleared.
+        /// Reverses GetWebListenerInstanceName. A leading ws or wss scheme becomes http or https,
+        /// and the handler suffix is removed. The secure flag is only ever set here, never cleared.
         /// </summary>
         private void SetWebListenerInstanceName(string name)
         {
             if (name.StartsWith("wss"))
             {
                 IsWebSecureCommunication = true;
-                name = name.Replace("wss", "https");
+                name = "https" + name.Substring(3);
             }
             else if (name.StartsWith("ws"))
             {
-                name = name.Replace("ws", "http");
+                name = "http" + name.Substring(2);
             }
 
             name = name.Replace("/hpdm.ashx", string.Empty);
@@ -510,15 +509,15 @@ namespace ServerConfigurator.ViewModel
 
         /// <summary>
         /// Reads semicolon-separated key=value pairs. Keys must match exactly in lowercase, and any
-        /// other key is ignored. A value ends at the next '=' in its pair. A non-numeric port
-        /// throws FormatException.
+        /// other key is ignored. A pair is split at its first '=', so a value may hold '='. A
+        /// non-numeric port throws FormatException.
         /// </summary>
         private void SetConnectionString(string connectionString)
         {
             var keyValues = connectionString.Split(';');
             foreach (var keyValue in keyValues)
             {
-                var array = keyValue.Split('=');
+                var array = keyValue.Split(new[] { '=' }, 2);
                 switch (array[0])
                 {
                     case "server":
