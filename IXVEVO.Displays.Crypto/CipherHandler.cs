@@ -31,7 +31,7 @@ namespace IXVEVO.Displays.Crypto
             var data = File.ReadAllBytes(filePath);
             using (var aes = CreateAes(data.Take(SaltSize).ToArray()))
             {
-                // A file shorter than the salt and IV gives a wrong IV size, which throws here.
+                // A file too short to hold the salt and the IV throws before any decryption.
                 aes.IV = data.Skip(SaltSize).Take(IvSize).ToArray();
                 var plainText = aes.CreateDecryptor().TransformFinalBlock(data, SaltSize + IvSize, data.Length - SaltSize - IvSize);
                 using (var stream = new MemoryStream(plainText))
