@@ -88,7 +88,7 @@ namespace ServerConfigurator.ViewModel
 
         private void LoadCertificates()
         {
-            X509Store store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
+            X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
             store.Open(OpenFlags.ReadOnly);
             var boundedCertificate = GetBindedCertificate();
             foreach (var certificate in store.Certificates)
