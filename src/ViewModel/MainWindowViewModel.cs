@@ -402,6 +402,7 @@ namespace ServerConfigurator.ViewModel
                 sc.Start();
                 sc.WaitForStatus(ServiceControllerStatus.Running, timeout);
             }
+            sc.Dispose();
             Mouse.OverrideCursor = null;
         }
 

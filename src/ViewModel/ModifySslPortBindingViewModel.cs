@@ -56,6 +56,7 @@ namespace ServerConfigurator.ViewModel
                 // stall netsh while this thread waits.
                 var message = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
+                process.Dispose();
                 // netsh's own output is shown whether the command succeeded or not.
                 MessageBox.Show(message);
             }
@@ -77,6 +78,7 @@ namespace ServerConfigurator.ViewModel
                 process.Start();
                 var message = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
+                process.Dispose();
                 MessageBox.Show(message);
             }
         }
@@ -127,6 +129,7 @@ namespace ServerConfigurator.ViewModel
             process.Start();
             var message = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
+            process.Dispose();
             if (!string.IsNullOrEmpty(message))
             {
                 string[] messageArray = null;
