@@ -542,7 +542,7 @@ namespace ServerConfigurator.ViewModel
 
         private string GetWebListenerInstanceName()
         {
-            var webAddress = string.Empty;
+            var webAddress = WebAddress;
             var webListener = IsWebSecureCommunication ? "wss://" : "ws://";
             if (WebAddress.StartsWith("https://"))
             {
@@ -569,14 +569,13 @@ namespace ServerConfigurator.ViewModel
 
         private string GetConnectionString()
         {
-            // Uses the same lowercase keys that SetConnectionString reads. Example:
-            // "server=db;port=5432;database=app;userid=u;password=p".
+            // Uses the same lowercase keys that SetConnectionString reads. The password is kept
+            // only in the encrypted file. Example: "server=db;port=5432;database=app;userid=u".
             string connectionString = 
                 $"{"server"}{'='}{DatabaseServer}{';'}" +
                 $"{"port"}{'='}{DatabasePort}{';'}" +
                 $"{"database"}{'='}{databaseName}{';'}" +
-                $"{"userid"}{'='}{DatabaseUserId}{';'}" +
-                $"{"password"}{'='}{DatabasePassword}";
+                $"{"userid"}{'='}{DatabaseUserId}";
             return connectionString;
         }
 
@@ -619,8 +618,8 @@ namespace ServerConfigurator.ViewModel
         }
 
         /// <summary>
-        /// Stores the same five values that go into the connection string, at the path fixed in the
-        /// constructor.
+        /// Stores the four values of the connection string and the password, at the path fixed in
+        /// the constructor.
         /// </summary>
         private void SaveEncryptedFile()
         {
