@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Xml;
 using IXVEVO.Displays.Crypto;
+using IXVEVO.Displays.Crypto.Model;
 using ServerConfigurator.ViewModel;
 using Xunit;
 
@@ -44,14 +45,9 @@ namespace ServerConfigurator.Tests
             Assert.True(viewModel.IsServerSecureCommunication);
             Assert.Equal("changeme", viewModel.DatabasePassword);
 
-            var encryptedFilePath = Path.Combine(directory, "DatabaseConfiguration.cr");
-            SetField(viewModel, "cipherHandler", new CipherHandler());
-            SetField(viewModel, "encryptedFilePath", encryptedFilePath);
+            var savedConfig = Save(viewModel);
 
-            Invoke(viewModel, "SaveXmlConfigFile");
-            Invoke(viewModel, "SaveEncryptedFile");
-
-            Assert.Equal("changeme", new CipherHandler().ReadConfigurationFromFile(encryptedFilePath).DatabaseConfig.Password);
+            Assert.Equal("changeme", savedConfig.Password);
             Assert.Equal("ws://news.example:8080/hpdm.ashx", ReadSetting("WebListenerInstanceName"));
             Assert.Equal("https://localhost:8443", ReadSetting("ServerAddress"));
             Assert.Equal("True", ReadSetting("EnableLogging"));
@@ -65,14 +61,9 @@ namespace ServerConfigurator.Tests
             var viewModel = LoadConfigFile();
             viewModel.WebAddress = "news.example:8080/";
 
-            var encryptedFilePath = Path.Combine(directory, "DatabaseConfiguration.cr");
-            SetField(viewModel, "cipherHandler", new CipherHandler());
-            SetField(viewModel, "encryptedFilePath", encryptedFilePath);
+            var savedConfig = Save(viewModel);
 
-            Invoke(viewModel, "SaveXmlConfigFile");
-            Invoke(viewModel, "SaveEncryptedFile");
-
-            Assert.Equal("changeme", new CipherHandler().ReadConfigurationFromFile(encryptedFilePath).DatabaseConfig.Password);
+            Assert.Equal("changeme", savedConfig.Password);
             Assert.Equal("ws://news.example:8080/hpdm.ashx", ReadSetting("WebListenerInstanceName"));
         }
 
@@ -81,6 +72,20 @@ namespace ServerConfigurator.Tests
             var viewModel = (MainWindowViewModel)RuntimeHelpers.GetUninitializedObject(typeof(MainWindowViewModel));
             Invoke(viewModel, "LoadConfigFile");
             return viewModel;
+        }
+
+        /// <summary>
+        /// Writes the config file, then the encrypted file, as Save does, and reads the encrypted
+        /// file back.
+        /// </summary>
+        private DatabaseConfig Save(MainWindowViewModel viewModel)
+        {
+            var encryptedFilePath = Path.Combine(directory, "DatabaseConfiguration.cr");
+            SetField(viewModel, "cipherHandler", new CipherHandler());
+            SetField(viewModel, "encryptedFilePath", encryptedFilePath);
+            Invoke(viewModel, "SaveXmlConfigFile");
+            Invoke(viewModel, "SaveEncryptedFile");
+            return new CipherHandler().ReadConfigurationFromFile(encryptedFilePath).DatabaseConfig;
         }
 
         private static void Invoke(MainWindowViewModel viewModel, string methodName)
