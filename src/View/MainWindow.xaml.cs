@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using ServerConfigurator.Util;
 using ServerConfigurator.ViewModel;
 
 namespace ServerConfigurator.View
@@ -32,18 +33,18 @@ namespace ServerConfigurator.View
             object tooltip;
             if (string.IsNullOrWhiteSpace(Password.Password) && string.IsNullOrWhiteSpace(ConfirmPassword.Password))
             {
-                tooltip = Password.ToolTip = ConfirmPassword.ToolTip = "Enter password and confirm password";
+                tooltip = Password.ToolTip = ConfirmPassword.ToolTip = Constants.PasswordEmptyMessage;
                 mainWindowViewModel.IsPasswordValidationFailed = true;
             }
             else if (Password.Password != ConfirmPassword.Password)
             {
-                tooltip = Password.ToolTip = ConfirmPassword.ToolTip = "Password and confirm password should be same";
+                tooltip = Password.ToolTip = ConfirmPassword.ToolTip = Constants.PasswordAndConfirmPasswordSame;
                 mainWindowViewModel.IsPasswordValidationFailed = true;
             }
             else
             {
                 mainWindowViewModel.IsPasswordValidationFailed = false;
-                tooltip = Password.ToolTip = ConfirmPassword.ToolTip = "Password and confirm password are same";
+                tooltip = Password.ToolTip = ConfirmPassword.ToolTip = Constants.ValidPassword;
                 mainWindowViewModel.DatabasePassword = Password.Password;
             }
         }

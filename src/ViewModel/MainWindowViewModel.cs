@@ -1,5 +1,6 @@
 using ServerConfigurator.Command;
 using ServerConfigurator.Properties;
+using ServerConfigurator.Util;
 using System;
 using System.ComponentModel;
 using System.Linq;
@@ -255,35 +256,35 @@ namespace ServerConfigurator.ViewModel
         private void SaveXmlConfigFile()
         {
             var xmlDoc = new XmlDocument();
-            xmlDoc.Load("HPDisplayManagerService.exe.config");
+            xmlDoc.Load(Constants.ConfigFileName);
             foreach (XmlElement element in xmlDoc.ChildNodes.OfType<XmlElement>())
             {
-                if (element.Name == "configuration")
+                if (element.Name == Constants.XmlConfigurationElementName)
                 {
                     foreach (XmlElement child in element.ChildNodes.OfType<XmlElement>())
                     {
-                        if (child.Name == "applicationSettings")
+                        if (child.Name == Constants.XmlApplicationSettingsElementName)
                         {
                             // Expects the first child of applicationSettings to hold setting
                             // elements. Each must carry a name attribute and have its value as the
                             // first child, otherwise this throws.
                             foreach (XmlElement setting in child.ChildNodes[0].ChildNodes)
                             {
-                                switch (setting.Attributes.GetNamedItem("name").Value)
+                                switch (setting.Attributes.GetNamedItem(Constants.XmlNameAttribute).Value)
                                 {
-                                    case "LogPath":
+                                    case Constants.XmlLogPathNode:
                                         setting.ChildNodes[0].InnerText = LogPath;
                                         break;
-                                    case "WebListenerInstanceName":
+                                    case Constants.XmlWebListenerInstanceNode:
                                         setting.ChildNodes[0].InnerText = GetWebListenerInstanceName();
                                         break;
-                                    case "ServerAddress":
+                                    case Constants.XmlServerAddressNode:
                                         setting.ChildNodes[0].InnerText = GetServerAddress();
                                         break;
-                                    case "LogLevel":
+                                    case Constants.XmlLogLevelNode:
                                         setting.ChildNodes[0].InnerText = logLevel;
                                         break;
-                                    case "EnableLogging":
+                                    case Constants.XmlLogEnableNode:
                                         // bool.ToString yields "True" or "False", which matches
                                         // the exact "True" check in LoadConfigFile.
                                         setting.ChildNodes[0].InnerText = IsLogEnable.ToString();
@@ -291,19 +292,19 @@ namespace ServerConfigurator.ViewModel
                                 }
                             }
                         }
-                        else if (child.Name == "connectionStrings")
+                        else if (child.Name == Constants.XmlConnectionStringsElementName)
                         {
                             // Only the first connectionStrings entry is rewritten.
                             var setting = child.ChildNodes[0];
                             if (setting.Attributes != null)
                             {
-                                setting.Attributes.GetNamedItem("connectionString").Value = GetConnectionString();
+                                setting.Attributes.GetNamedItem(Constants.XmlConnectionStringNode).Value = GetConnectionString();
                             }
                         }
                     }
                 }
             }
-            xmlDoc.Save("HPDisplayManagerService.exe.config");
+            xmlDoc.Save(Constants.ConfigFileName);
         }
 
         private void StartCommandExecution(object obj)
@@ -336,7 +337,7 @@ namespace ServerConfigurator.ViewModel
         /// </summary>
         private bool GetPortNumberFromServerAddress(out int portNumber)
         {
-            portNumber = 443;
+            portNumber = Constants.DefaultSecurePort;
             try
             {
                 if (ServerAddress.Contains(':'))
@@ -413,29 +414,29 @@ namespace ServerConfigurator.ViewModel
         private void LoadConfigFile()
         {
             var xmlDoc = new XmlDocument();
-            xmlDoc.Load("HPDisplayManagerService.exe.config");
+            xmlDoc.Load(Constants.ConfigFileName);
             foreach (XmlElement element in xmlDoc.ChildNodes.OfType<XmlElement>())
             {
-                if (element.Name == "configuration")
+                if (element.Name == Constants.XmlConfigurationElementName)
                 {
                     foreach (XmlElement child in element.ChildNodes.OfType<XmlElement>())
                     {
-                        if (child.Name == "applicationSettings")
+                        if (child.Name == Constants.XmlApplicationSettingsElementName)
                         {
                             foreach (XmlElement setting in child.ChildNodes[0].ChildNodes)
                             {
-                                switch (setting.Attributes.GetNamedItem("name").Value)
+                                switch (setting.Attributes.GetNamedItem(Constants.XmlNameAttribute).Value)
                                 {
-                                    case "LogPath":
+                                    case Constants.XmlLogPathNode:
                                         LogPath = setting.ChildNodes[0].InnerText;
                                         if (LogPath is null || LogPath.Trim().Length == 0)
                                         {
                                             // A blank or whitespace log path falls back to a
                                             // folder under %ProgramData%.
-                                            LogPath = Environment.GetEnvironmentVariable("ProgramData") + @"\IXVEVO\IXVEVO Display Manager Service";
+                                            LogPath = Environment.GetEnvironmentVariable(Constants.ProgramDataFolderName) + Constants.LogPathStructure;
                                         }
                                         break;
-                                    case "EnableLogging":
+                                    case Constants.XmlLogEnableNode:
                                         // The match is exact and case-sensitive, so "true" loads
                                         // as disabled.
                                         if (setting.ChildNodes[0].InnerText.Equals("True"))
@@ -447,24 +448,24 @@ namespace ServerConfigurator.ViewModel
                                             IsLogEnable = false;
                                         }
                                         break;
-                                    case "LogLevel":
+                                    case Constants.XmlLogLevelNode:
                                         LogLevel = setting.ChildNodes[0].InnerText;
                                         break;
-                                    case "WebListenerInstanceName":
+                                    case Constants.XmlWebListenerInstanceNode:
                                         SetWebListenerInstanceName(setting.ChildNodes[0].InnerText);
                                         break;
-                                    case "ServerAddress":
+                                    case Constants.XmlServerAddressNode:
                                         SetServerAddress(setting.ChildNodes[0].InnerText);
                                         break;
                                 }
                             }
                         }
-                        else if (child.Name == "connectionStrings")
+                        else if (child.Name == Constants.XmlConnectionStringsElementName)
                         {
                             var setting = child.ChildNodes[0];
                             if (setting.Attributes != null)
                             {
-                                var attribute = setting.Attributes.GetNamedItem("connectionString");
+                                var attribute = setting.Attributes.GetNamedItem(Constants.XmlConnectionStringNode);
                                 SetConnectionString(attribute.Value);
                             }
                         }
@@ -479,30 +480,30 @@ namespace ServerConfigurator.ViewModel
         /// </summary>
         private void SetWebListenerInstanceName(string name)
         {
-            if (name.StartsWith("wss"))
+            if (name.StartsWith(Constants.WebSocketSecurePrefix))
             {
                 IsWebSecureCommunication = true;
-                name = "https" + name.Substring(3);
+                name = Constants.HttpSecurePrefix + name.Substring(3);
             }
-            else if (name.StartsWith("ws"))
+            else if (name.StartsWith(Constants.WebSocketPrefix))
             {
-                name = "http" + name.Substring(2);
+                name = Constants.HttpPrefix + name.Substring(2);
             }
 
-            name = name.Replace("/hpdm.ashx", string.Empty);
+            name = name.Replace(Constants.WebSocketTailWithSlash, string.Empty);
             WebAddress = name;
         }
 
         private void SetServerAddress(string name)
         {
-            if (name.StartsWith("https"))
+            if (name.StartsWith(Constants.HttpSecurePrefix))
             {
                 IsServerSecureCommunication = true;
-                name = name.Replace("https://", string.Empty);
+                name = name.Replace(Constants.HttpSecurePrefixWithSlash, string.Empty);
             }
-            else if (name.StartsWith("http"))
+            else if (name.StartsWith(Constants.HttpPrefix))
             {
-                name = name.Replace("http://", string.Empty);
+                name = name.Replace(Constants.HttpPrefixWithSlash, string.Empty);
             }
 
             ServerAddress = name;
@@ -543,14 +544,14 @@ namespace ServerConfigurator.ViewModel
         private string GetWebListenerInstanceName()
         {
             var webAddress = WebAddress;
-            var webListener = IsWebSecureCommunication ? "wss://" : "ws://";
-            if (WebAddress.StartsWith("https://"))
+            var webListener = IsWebSecureCommunication ? Constants.WebSocketSecurePrefixWithSlash : Constants.WebSocketPrefixWithSlash;
+            if (WebAddress.StartsWith(Constants.HttpSecurePrefixWithSlash))
             {
-                webAddress = WebAddress.Replace("https://", string.Empty);
+                webAddress = WebAddress.Replace(Constants.HttpSecurePrefixWithSlash, string.Empty);
             }
-            else if (WebAddress.StartsWith("http://"))
+            else if (WebAddress.StartsWith(Constants.HttpPrefixWithSlash))
             {
-                webAddress = WebAddress.Replace("http://", string.Empty);
+                webAddress = WebAddress.Replace(Constants.HttpPrefixWithSlash, string.Empty);
             }
 
             if (webAddress[webAddress.Length - 1] == '/')
@@ -558,13 +559,13 @@ namespace ServerConfigurator.ViewModel
                 webAddress = webAddress.Remove(webAddress.Length - 1, 1);
             }
 
-            return webListener + webAddress + "/hpdm.ashx";
+            return webListener + webAddress + Constants.WebSocketTailWithSlash;
         }
 
         private string GetServerAddress()
         {
             // The scheme comes only from the flag, so ServerAddress must be stored without one.
-            return IsServerSecureCommunication ? "https://" + ServerAddress : "http://" + ServerAddress;
+            return IsServerSecureCommunication ? Constants.HttpSecurePrefixWithSlash + ServerAddress : Constants.HttpPrefixWithSlash + ServerAddress;
         }
 
         private string GetConnectionString()

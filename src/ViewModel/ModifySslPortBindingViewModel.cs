@@ -3,6 +3,7 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Diagnostics;
 using ServerConfigurator.Command;
+using ServerConfigurator.Util;
 using System.Security.Cryptography.X509Certificates;
 using System.Windows;
 using System.Windows.Input;
@@ -45,11 +46,11 @@ namespace ServerConfigurator.ViewModel
             if (SelectedCertificate != null && !string.IsNullOrEmpty(SelectedCertificate.Thumbprint))
             {
                 var process = new Process();
-                var arguments = $"http delete sslcert ipport=0.0.0.0:{portNumber}";
+                var arguments = Constants.PortBindRemoveCommand + portNumber;
                 process.StartInfo.UseShellExecute = false;
                 process.StartInfo.RedirectStandardOutput = true;
                 process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-                process.StartInfo.FileName = "netsh.exe";
+                process.StartInfo.FileName = Constants.NetshExeName;
                 process.StartInfo.Arguments = arguments;
                 process.Start();
                 // Stdout is read to the end before WaitForExit, so a full redirected pipe cannot
@@ -67,13 +68,11 @@ namespace ServerConfigurator.ViewModel
             if (SelectedCertificate != null && !string.IsNullOrEmpty(SelectedCertificate.Thumbprint))
             {
                 var process = new Process();
-                // The doubled braces become literal braces around the appid GUID in the netsh
-                // arguments.
-                var arguments = $"http add sslcert ipport=0.0.0.0:{portNumber} certhash={SelectedCertificate.Thumbprint} appid={{00000000-0000-0000-0000-000000000000}}";
+                var arguments = Constants.PortBindCommandPart1 + portNumber + Constants.PortBindCommandPart2 + SelectedCertificate.Thumbprint + Constants.PortBindCommandPart3;
                 process.StartInfo.UseShellExecute = false;
                 process.StartInfo.RedirectStandardOutput = true;
                 process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-                process.StartInfo.FileName = "netsh.exe";
+                process.StartInfo.FileName = Constants.NetshExeName;
                 process.StartInfo.Arguments = arguments;
                 process.Start();
                 var message = process.StandardOutput.ReadToEnd();
@@ -120,11 +119,11 @@ namespace ServerConfigurator.ViewModel
         {
             string thumbprint = string.Empty;
             var process = new Process();
-            var arguments = $"http show sslcert ipport=0.0.0.0:{portNumber}";
+            var arguments = Constants.ShowSslBindCommand + portNumber;
             process.StartInfo.UseShellExecute = false;
             process.StartInfo.RedirectStandardOutput = true;
             process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-            process.StartInfo.FileName = "netsh.exe";
+            process.StartInfo.FileName = Constants.NetshExeName;
             process.StartInfo.Arguments = arguments;
             process.Start();
             var message = process.StandardOutput.ReadToEnd();
@@ -136,21 +135,21 @@ namespace ServerConfigurator.ViewModel
                 // CRLF output is split on '\n', and the leftover '\r' becomes a space that Trim
                 // later removes. CR-only output is split on '\r'. Output with no line break leaves
                 // messageArray null, so the result is empty.
-                if (message.Contains(Convert.ToString('\n')))
+                if (message.Contains(Convert.ToString(Constants.LF)))
                 {
-                    message = message.Replace('\r', ' ');
-                    messageArray = message.Split('\n');
+                    message = message.Replace(Constants.CR, ' ');
+                    messageArray = message.Split(Constants.LF);
                 }
-                else if (message.Contains(Convert.ToString('\r')))
+                else if (message.Contains(Convert.ToString(Constants.CR)))
                 {
-                    messageArray = message.Split('\r');
+                    messageArray = message.Split(Constants.CR);
                 }
 
                 if (messageArray != null)
                 {
                     foreach (var str in messageArray)
                     {
-                        if (str.ToLower().Contains("Certificate Hash".ToLower()))
+                        if (str.ToLower().Contains(Constants.CertificateHashKey.ToLower()))
                         {
                             var splitArray = str.Split(':');
                             if (splitArray.Length > 1)
