@@ -30,21 +30,20 @@ namespace ServerConfigurator.View
         /// </summary>
         private void PasswordChanged(object sender, RoutedEventArgs e)
         {
-            object tooltip;
             if (string.IsNullOrWhiteSpace(Password.Password) && string.IsNullOrWhiteSpace(ConfirmPassword.Password))
             {
-                tooltip = Password.ToolTip = ConfirmPassword.ToolTip = Constants.PasswordEmptyMessage;
+                Password.ToolTip = ConfirmPassword.ToolTip = Constants.PasswordEmptyMessage;
                 mainWindowViewModel.IsPasswordValidationFailed = true;
             }
             else if (Password.Password != ConfirmPassword.Password)
             {
-                tooltip = Password.ToolTip = ConfirmPassword.ToolTip = Constants.PasswordAndConfirmPasswordSame;
+                Password.ToolTip = ConfirmPassword.ToolTip = Constants.PasswordAndConfirmPasswordSame;
                 mainWindowViewModel.IsPasswordValidationFailed = true;
             }
             else
             {
                 mainWindowViewModel.IsPasswordValidationFailed = false;
-                tooltip = Password.ToolTip = ConfirmPassword.ToolTip = Constants.ValidPassword;
+                Password.ToolTip = ConfirmPassword.ToolTip = Constants.ValidPassword;
                 mainWindowViewModel.DatabasePassword = Password.Password;
             }
         }

@@ -195,7 +195,7 @@ namespace ServerConfigurator.ViewModel
                 LoadConfigFile();
                 LoadEncryptedFile();
             }
-            catch(System.IO.FileNotFoundException ex)
+            catch(System.IO.FileNotFoundException)
             {
                 MessageBox.Show("Missing 'HPDisplayManagerService.exe.config' file from the directory", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 System.Windows.Application.Current.Shutdown();
@@ -240,7 +240,7 @@ namespace ServerConfigurator.ViewModel
                     MessageBox.Show("Password validation failed", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
             }
-            catch(System.IO.FileNotFoundException ex)
+            catch(System.IO.FileNotFoundException)
             {
                 MessageBox.Show("Missing 'HPDisplayManagerService.exe.config' file from the directory", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
@@ -363,7 +363,7 @@ namespace ServerConfigurator.ViewModel
                     }
                 }
             }
-            catch(Exception ex)
+            catch(Exception)
             {
                 return false;
             }
@@ -572,12 +572,10 @@ namespace ServerConfigurator.ViewModel
         {
             // Uses the same lowercase keys that SetConnectionString reads. The password is kept
             // only in the encrypted file. Example: "server=db;port=5432;database=app;userid=u".
-            string connectionString = 
-                $"{"server"}{'='}{DatabaseServer}{';'}" +
-                $"{"port"}{'='}{DatabasePort}{';'}" +
-                $"{"database"}{'='}{databaseName}{';'}" +
-                $"{"userid"}{'='}{DatabaseUserId}";
-            return connectionString;
+            return $"server={DatabaseServer};" +
+                $"port={DatabasePort};" +
+                $"database={databaseName};" +
+                $"userid={DatabaseUserId}";
         }
 
         /// <summary>
@@ -591,7 +589,7 @@ namespace ServerConfigurator.ViewModel
                 var serializerModel = cipherHandler.ReadConfigurationFromFile(encryptedFilePath);
                 SetModelFromEncryptedData(serializerModel);
             }
-            catch(System.IO.FileNotFoundException ex)
+            catch(System.IO.FileNotFoundException)
             {
                 //The encrypted configuration file may not exist yet; it is written when the configuration is saved.
             }
