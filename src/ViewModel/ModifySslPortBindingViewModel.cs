@@ -91,7 +91,7 @@ namespace ServerConfigurator.ViewModel
         {
             X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
             store.Open(OpenFlags.ReadOnly);
-            var boundedCertificate = GetBindedCertificate();
+            var boundThumbprint = GetBoundCertificateThumbprint();
             foreach (var certificate in store.Certificates)
             {
                 // Certificates without a friendly name are skipped because the combo box shows
@@ -101,7 +101,7 @@ namespace ServerConfigurator.ViewModel
                     InstalledCertificates.Add(certificate);
                     // The bound thumbprint arrives lower-cased, so each candidate is lower-cased
                     // before comparing.
-                    if (certificate.Thumbprint.ToLower() == boundedCertificate)
+                    if (certificate.Thumbprint.ToLower() == boundThumbprint)
                     {
                         SelectedCertificate = certificate;
                     }
@@ -115,7 +115,7 @@ namespace ServerConfigurator.ViewModel
         /// AB12cd" gives "ab12cd". Returns an empty string when there is no binding or no such
         /// line.
         /// </summary>
-        private string GetBindedCertificate()
+        private string GetBoundCertificateThumbprint()
         {
             string thumbprint = string.Empty;
             var process = new Process();
